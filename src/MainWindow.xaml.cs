@@ -164,6 +164,7 @@ public partial class MainWindow : Window
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show("Unzip Error: " + ex.Message);
+                throw;
             }
         });
     }
