@@ -117,6 +117,7 @@ public partial class MainWindow : Window
     {
         using var client = new HttpClient();
         using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+        response.EnsureSuccessStatusCode();
 
         using var fs = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None);
         long totalBytes = response.Content.Headers.ContentLength ?? 1;
