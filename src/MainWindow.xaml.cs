@@ -48,7 +48,11 @@ public partial class MainWindow : Window
 
         _timeOutCancellationTokenSource = new CancellationTokenSource();
 
-        OnAsyncData();
+        OnAsyncData().ContinueWith(task =>
+        {
+            System.Windows.MessageBox.Show("Update Error: " + task.Exception!.GetBaseException().Message);
+            System.Windows.Application.Current.Shutdown();
+        }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private async Task OnAsyncData()
