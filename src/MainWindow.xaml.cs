@@ -23,12 +23,12 @@ public partial class MainWindow : Window
 
     private string downloadUrl = "https://cdn.example/WolfTeamClient.zip";
 
-    private string downloadVerisonUrl = "https://versions.example/ver.txt";
+    private string downloadVersionUrl = "https://versions.example/ver.txt";
 
     private string downloadPath;
     private string launcherPath;
     private string unzipPath;
-    private string verisonPath;
+    private string versionPath;
     private string rootPath;
 
     private CancellationTokenSource _timeOutCancellationTokenSource;
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         InitializeComponent();
 
         launcherPath = Path.Combine(_AppDomainPath, $"{_launcherName}{_launchFileExtension}");
-        verisonPath = Path.Combine(_AppDomainPath, _launcherVersion);
+        versionPath = Path.Combine(_AppDomainPath, _launcherVersion);
         unzipPath = Path.Combine(_AppDomainPath, $"{_launcherName}{_downloadFileExtension}");
         rootPath = Path.Combine(_AppDomainPath, _launcherName);
         downloadPath = Path.Combine(_AppDomainPath, rootPath + _downloadFileExtension);
@@ -69,10 +69,10 @@ public partial class MainWindow : Window
         await DownloadFile(downloadUrl, downloadPath);
         await UnzipFile(unzipPath, _AppDomainPath);
 
-        if (!File.Exists(verisonPath))
+        if (!File.Exists(versionPath))
         {
-            await File.WriteAllTextAsync(verisonPath, version.Trim(), _timeOutCancellationTokenSource.Token);
-            File.SetAttributes(verisonPath, FileAttributes.Hidden);
+            await File.WriteAllTextAsync(versionPath, version.Trim(), _timeOutCancellationTokenSource.Token);
+            File.SetAttributes(versionPath, FileAttributes.Hidden);
         }
 
         ProgressBarDownload.Visibility = Visibility.Hidden;
@@ -83,10 +83,10 @@ public partial class MainWindow : Window
 
     private async Task OnCheckingVersion(string version)
     {
-        if (File.Exists(verisonPath))
+        if (File.Exists(versionPath))
         {
-            var verison = await File.ReadAllTextAsync(verisonPath, _timeOutCancellationTokenSource.Token);
-            if (verison.Trim() == version)
+            var savedVersion = await File.ReadAllTextAsync(versionPath, _timeOutCancellationTokenSource.Token);
+            if (savedVersion.Trim() == version)
             {
                 Process.Start(new ProcessStartInfo
                 {
@@ -98,16 +98,16 @@ public partial class MainWindow : Window
                 System.Windows.Application.Current.Shutdown();
                 return;
             }
-            else if (File.Exists(verisonPath))
+            else if (File.Exists(versionPath))
             {
-                File.Delete(verisonPath);
+                File.Delete(versionPath);
             }
         }
     }
 
     private async Task<string> OnCheckVersion()
     {
-        var version = (await DownloadStringAsync(downloadVerisonUrl)).Trim();
+        var version = (await DownloadStringAsync(downloadVersionUrl)).Trim();
         return version;
     }
 
