@@ -48,21 +48,21 @@ public partial class MainWindow : Window
 
         _timeOutCancellationTokenSource = new CancellationTokenSource();
 
-        OnAsyncData().ContinueWith(task =>
+        RunUpdateAsync().ContinueWith(task =>
         {
             System.Windows.MessageBox.Show("Update Error: " + task.Exception!.GetBaseException().Message);
             System.Windows.Application.Current.Shutdown();
         }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
-    private async Task OnAsyncData()
+    private async Task RunUpdateAsync()
     {
-        var version = await OnCheckVersion();
+        var version = await DownloadVersionAsync();
 
         TextBlock.Text = "Đang kiểm tra";
         TextBlock.Visibility = Visibility.Visible;
 
-        await OnCheckingVersion(version);
+        await StartLauncherIfUpToDateAsync(version);
 
         ProgressBarDownload.Visibility = Visibility.Visible;
         TextBlock.Text = "Đang cập nhật";
@@ -78,10 +78,10 @@ public partial class MainWindow : Window
         ProgressBarDownload.Visibility = Visibility.Hidden;
         TextBlock.Text = "Đang khởi động Launcher";
 
-        await OnCheckingVersion(version);
+        await StartLauncherIfUpToDateAsync(version);
     }
 
-    private async Task OnCheckingVersion(string version)
+    private async Task StartLauncherIfUpToDateAsync(string version)
     {
         if (File.Exists(versionPath))
         {
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task<string> OnCheckVersion()
+    private async Task<string> DownloadVersionAsync()
     {
         var version = (await DownloadStringAsync(downloadVersionUrl)).Trim();
         return version;
