@@ -50,8 +50,8 @@ public partial class MainWindow : Window
 
         RunUpdateAsync().ContinueWith(task =>
         {
-            System.Windows.MessageBox.Show("Update Error: " + task.Exception!.GetBaseException().Message);
-            System.Windows.Application.Current.Shutdown();
+            MessageBox.Show("Update Error: " + task.Exception!.GetBaseException().Message);
+            Application.Current.Shutdown();
         }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
                     UseShellExecute = true
                 });
 
-                System.Windows.Application.Current.Shutdown();
+                Application.Current.Shutdown();
                 return;
             }
             else if (File.Exists(versionPath))
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                System.Windows.MessageBox.Show("Unzip Error: " + ex.Message);
+                MessageBox.Show("Unzip Error: " + ex.Message);
                 throw;
             }
         });
