@@ -15,7 +15,7 @@ public partial class MainWindow : Window
 
     private readonly string _launcherName = "WolfTeamClient";
 
-    private readonly string _launcherVersion = $"ClientVersion.txt";
+    private readonly string _launcherVersion = "ClientVersion.txt";
 
     private readonly string _downloadFileExtension = ".zip";
 
@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         versionPath = Path.Combine(_AppDomainPath, _launcherVersion);
         unzipPath = Path.Combine(_AppDomainPath, $"{_launcherName}{_downloadFileExtension}");
         rootPath = Path.Combine(_AppDomainPath, _launcherName);
-        downloadPath = Path.Combine(_AppDomainPath, rootPath + _downloadFileExtension);
+        downloadPath = rootPath + _downloadFileExtension;
 
         TextBlock.Visibility = Visibility.Hidden;
         ProgressBarDownload.Visibility = Visibility.Hidden;
@@ -107,8 +107,7 @@ public partial class MainWindow : Window
 
     private async Task<string> DownloadVersionAsync()
     {
-        var version = (await DownloadStringAsync(downloadVersionUrl)).Trim();
-        return version;
+        return (await DownloadStringAsync(downloadVersionUrl)).Trim();
     }
 
     private async Task<string> DownloadStringAsync(string link)
