@@ -98,7 +98,7 @@ public partial class MainWindow : Window
                 Application.Current.Shutdown();
                 return;
             }
-            else if (File.Exists(versionPath))
+            else
             {
                 File.Delete(versionPath);
             }
